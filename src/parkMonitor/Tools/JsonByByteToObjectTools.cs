@@ -1,0 +1,31 @@
+using parkMonitor.entity;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace parkMonitor.Tools
+{
+    public class JsonByByteToObjectTools
+    {
+        public static byte[] ObjToJsonByte(AbstractMessage message)
+        {
+            string json = JsonConvert.SerializeObject(message);
+            return Encoding.UTF8.GetBytes(json);
+        }
+
+        /// <summary>
+        /// The type parameter is named AbstractMessage and hides the entity type of that name in
+        /// this method. JsonConvert returns null for empty or "null" text.
+        /// </summary>
+        public static AbstractMessage JsonByteToObj<AbstractMessage>(byte[] bstr) where AbstractMessage : class
+        {
+            for (int k = 0; k < bstr.Length; k++)
+            {
+                if (bstr[k] == 0)
+                {
+                    break;
+                }
+            }
+            return JsonConvert.DeserializeObject<AbstractMessage>(new UTF8Encoding().GetString(bstr));
+        }
+    }
+}
