@@ -6,7 +6,6 @@ using NumMachine;
 using parkMonitor.language;
 using parkMonitor.LOG;
 using parkMonitor.model;
-using parkMonitor.sqlconstruct;
 using parkMonitor.tools;
 using PLCS7;
 using System;
@@ -260,6 +259,7 @@ namespace Monitor {
         {
             // This requires Start to have run with a nonzero handle, because sysInitializer is
             // created only there.
+            this.isClosing = true;
             Monitor.sysInitializer.Stop();
         }
     }

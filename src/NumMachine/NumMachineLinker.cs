@@ -159,6 +159,7 @@ namespace NumMachine
                 {
                     nmn.status = EnumNumberMachineStatus.Normal;
                     bug_fixer = 0;
+                    Thread.Sleep(REFRESHINGTIME);
                 }
                 else
                 {
@@ -885,6 +886,7 @@ namespace NumMachine
             {
                 Run();
             });
+            Task.Factory.StartNew(DateTimeInfo);
             
 
         }
@@ -1093,6 +1095,7 @@ namespace NumMachine
                                 else
                                 {
                                     LicBuffer.Enqueue(node);
+                                    node = null;
                                 }
                             }                                                      
                         }

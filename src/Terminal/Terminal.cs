@@ -677,9 +677,9 @@ namespace Terminal
                             TimeSpan ChargeEndTime = DateTime.Parse(scheme.endChargeTime).TimeOfDay;
                             double chargingHours = ChargeEndTime.TotalHours - ChargeStartTime.TotalHours;
                             span = DateTime.Now-parkTime;
-                            // Whole hours from midnight of the park day to midnight today. Parking
-                            // yesterday at 10:00 and fetching at 14:00 gives 28 - 14 + 10 = 24.
-                            int exactDays = (int)(span.TotalHours - nowSpan.TotalHours + timeSpan.TotalHours);
+                            // Whole days from midnight of the park day to midnight today. Parking
+                            // yesterday at 10:00 and fetching at 14:00 gives (28 - 14 + 10) / 24 = 1.
+                            int exactDays = (int)Math.Round((span.TotalHours - nowSpan.TotalHours + timeSpan.TotalHours) / 24);
                             // Zero or a negative count of the hours parked after the charge start
                             // on the first day. Parking two hours after the start gives -2.
                             int movementTime = (int)(-Math.Max(0d, timeSpan.TotalHours - ChargeStartTime.TotalHours));

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net.Sockets;
@@ -130,7 +131,7 @@ namespace WebServer
             {
                 
                 TcpClient client = new TcpClient();
-                client.Connect("www.baidu.com",80);
+                client.Connect(ConfigurationManager.AppSettings.Get("localAddrProbeHost"), Convert.ToInt32(ConfigurationManager.AppSettings.Get("localAddrProbePort")));
                 string ipStr = ((IPEndPoint)client.Client.LocalEndPoint).Address.ToString();
                 client.Close();
                 this.localAddr = IPAddress.Parse(ipStr);

@@ -84,7 +84,7 @@ namespace parkMonitor.LOG
 
                     using (StreamWriter sw = new StreamWriter(logFileName, true, logFileEncoding))
                     {
-                        if (logType == LogType.SQL)
+                        if (logType == LogType.database)
                         {
                             writeLogTime = false;
                         }

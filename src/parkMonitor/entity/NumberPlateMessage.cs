@@ -62,5 +62,19 @@ namespace parkMonitor.entity
 
     }
 
+    /// <summary>
+    /// 命令：令闸机口 id 的号牌机保存下一张图片
+    /// </summary>
+    public class Command : AbstractMessage
+    {
+        public int id;
+    }
 
+    /// <summary>
+    /// 与web服务器往来的消息
+    /// </summary>
+    public class MessageUTF8 : AbstractMessage
+    {
+        public char cmd;
+    }
 }
