@@ -41,12 +41,22 @@ namespace parkMonitor.Tests
         /// </summary>
         private static void Vote(int gate, string plate)
         {
+            OpenVote(gate);
+            WaitQueued(gate, plate);
+        }
+
+        private static void OpenVote(int gate)
+        {
             Dictionary<int, int> counts = Field<Dictionary<int, int>>("idCountMap");
-            Queue<NumberMachineNode> buffer = Field<Queue<NumberMachineNode>>("LicBuffer");
             lock (counts)
             {
                 counts[gate] = 0;
             }
+        }
+
+        private static void WaitQueued(int gate, string plate)
+        {
+            Queue<NumberMachineNode> buffer = Field<Queue<NumberMachineNode>>("LicBuffer");
             WaitFor(() =>
             {
                 lock (buffer)
@@ -85,6 +95,73 @@ namespace parkMonitor.Tests
                     buffer.Clear();
                 }
             }
+        }
+
+        [Fact]
+        public void Vote_QueuesOnlyTheMostReadPlate()
+        {
+            Dictionary<string, Dictionary<NumberMachineNode, int>> filters = Field<Dictionary<string, Dictionary<NumberMachineNode, int>>>("filterMap");
+            Queue<NumberMachineNode> buffer = Field<Queue<NumberMachineNode>>("LicBuffer");
+            SetCamera("127.0.0.2", "鄂B33333");
+            try
+            {
+                OpenVote(2);
+                WaitFor(() =>
+                {
+                    Dictionary<NumberMachineNode, int> filter;
+                    return filters.TryGetValue("127.0.0.2", out filter) && filter.Keys.ToArray().Any(node => node.LicenseNum == "鄂B33333");
+                });
+                SetCamera("127.0.0.2", "鄂B44444");
+                WaitQueued(2, "鄂B44444");
+                lock (buffer)
+                {
+                    Assert.DoesNotContain(buffer, node => node.LicenseNum == "鄂B33333");
+                }
+            }
+            finally
+            {
+                SetCamera("127.0.0.2", "");
+                lock (buffer)
+                {
+                    buffer.Clear();
+                }
+            }
+        }
+
+        [Fact]
+        public void DeviceLink_ReportedAgainAfterAFailedOpen_KeepsOneNode()
+        {
+            MethodInfo deviceLink = typeof(NumMachineLinker).GetMethod("DeviceLink", BindingFlags.NonPublic | BindingFlags.Instance);
+            List<NumberMachineNode> nodes = Field<NumberMachineMessage>("nmMsg").data;
+            try
+            {
+                deviceLink.Invoke(Linker, new object[] { "127.0.0.9:80", "" });
+                deviceLink.Invoke(Linker, new object[] { "127.0.0.9:80", "" });
+                lock (nodes)
+                {
+                    Assert.Single(nodes, node => node.ip == "127.0.0.9");
+                }
+            }
+            finally
+            {
+                lock (nodes)
+                {
+                    nodes.RemoveAll(node => node.ip == "127.0.0.9");
+                }
+            }
+        }
+
+        [Fact]
+        public void NumberMachineMessage_EqualsAnotherWithTheSameNodes()
+        {
+            NumberMachineMessage one = new NumberMachineMessage(), other = new NumberMachineMessage();
+            one.data.Add(new NumberMachineNode("127.0.0.1", 1, "鄂A12345", "", 1));
+            other.data.Add(new NumberMachineNode("127.0.0.1", 1, "鄂A12345", "", 1));
+            Assert.Equal(one, other);
+            Assert.Equal(one.GetHashCode(), other.GetHashCode());
+
+            other.data.Add(new NumberMachineNode("127.0.0.2", 2, "鄂B00002", "", 1));
+            Assert.NotEqual(one, other);
         }
 
         [Fact]
@@ -157,21 +234,64 @@ namespace parkMonitor.Tests
             }
         }
 
-        [Fact]
-        public void WebClient_IsGreetedAndItsReplyQueued()
+        private static int WebPort
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", int.Parse(ConfigurationManager.AppSettings["webPort"])))
+            get { return int.Parse(ConfigurationManager.AppSettings["webPort"]); }
+        }
+
+        /// <summary>
+        /// Plays the web server for one exchange: reads the greeting, sends the reply, sees the
+        /// connection closed, and gives what was queued for it, or null.
+        /// </summary>
+        private static MessageUTF8 Exchange(string reply)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", WebPort))
             {
+                client.ReceiveTimeout = 5000;
                 NetworkStream stream = client.GetStream();
                 byte[] greeting = new byte[256];
                 Assert.Equal("{\"cmd\":\"0\"}", Encoding.UTF8.GetString(greeting, 0, stream.Read(greeting, 0, greeting.Length)));
 
-                byte[] reply = Encoding.UTF8.GetBytes("{\"cmd\":\"5\"}");
-                stream.Write(reply, 0, reply.Length);
-                object queued;
-                Assert.True(CentralForWeb.blockingQueue.Dequeue(out queued, 5000));
-                Assert.Equal('5', ((MessageUTF8)queued).cmd);
+                byte[] bytes = Encoding.UTF8.GetBytes(reply);
+                stream.Write(bytes, 0, bytes.Length);
+                Assert.Equal(0, stream.Read(greeting, 0, greeting.Length));
             }
+            object queued;
+            return CentralForWeb.blockingQueue.Dequeue(out queued, 1000) ? (MessageUTF8)queued : null;
+        }
+
+        [Fact]
+        public void WebClient_IsGreetedAndItsReplyQueued()
+        {
+            Assert.Equal('5', Exchange("{\"cmd\":\"5\"}").cmd);
+        }
+
+        [Fact]
+        public void WebClient_ReplyIsReadUpToA0_AndAnUnreadableOneIsNotQueued()
+        {
+            Assert.Equal('6', Exchange("{\"cmd\":\"6\"}\0{\"cmd\"").cmd);
+            Assert.Null(Exchange("not json"));
+        }
+
+        [Fact]
+        public void WebServer_Stop_ClosesThePort_AndANewServerOpensIt()
+        {
+            Monitor.Monitor.webServer.Stop();
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", WebPort));
+
+            Monitor.Monitor.webServer = new CentralForWeb();
+            Assert.True(Monitor.Monitor.webServer.Start(WebPort));
+            WaitFor(() =>
+            {
+                try
+                {
+                    return Exchange("{\"cmd\":\"7\"}").cmd == '7';
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            });
         }
     }
 }

@@ -60,6 +60,30 @@ namespace parkMonitor.Tests
         }
 
         [Fact]
+        public void PaymentScheme_NewPlan_HoldsItsValuesAndLeavesTheLoadedOne()
+        {
+            PaymentScheme byWindow = new PaymentScheme(2, 3, 0, 0, 0, 0, 0, 0, 0, 0, "08:00:00", "18:00:00", 4, 0, 0, 0, 0, 0);
+
+            Assert.Equal(new object[] { 2, 3, "18:00:00", 4 }, new object[] { byWindow.paymentSchemeID, byWindow.schemeType, byWindow.endChargeTime, byWindow.chargeStandard });
+            Assert.Equal(1, PaymentScheme.ins.paymentSchemeID);
+        }
+
+        [Fact]
+        public void GetCurrentPaymentScheme_GivesNullForARowItCannotRead()
+        {
+            ResetDatabases();
+            Execute(LocalDB, "alter table paymentScheme modify bookCharge bigint not null");
+            try
+            {
+                Assert.Null(PaymentScheme.GetCurrentPaymentScheme(1));
+            }
+            finally
+            {
+                ResetDatabases();
+            }
+        }
+
+        [Fact]
         public void PlateCheck_Button1_RecordsAndAcceptsTheCameraPlate()
         {
             SetCamera("127.0.0.1", Plate);
@@ -182,6 +206,39 @@ namespace parkMonitor.Tests
         }
 
         [Fact]
+        public void Fetch_AfterARecordThatCannotBeRead_TheTerminalServesAgain()
+        {
+            ResetDatabases();
+            foreach (string db in new[] { LocalDB, RemoteDB })
+            {
+                Execute(db, "insert into parkingrecords (numberPlate, parkingSpaceID, parkingRecordsState, realParkTime, receiptNum) values (@p0, @p1, @p2, @p3, @p4)",
+                    Plate, 2, 3, DateTime.Now.AddMinutes(-30).ToString("yyyy-MM-dd HH:mm:ss"), 2003);
+                Execute(db, "insert into vehicle (numberPlate, vehiclepParkState, parkingRecordsID, parkingSpaceID) values (@p0, @p1, @p2, @p3)", Plate, 1, 1, 2);
+            }
+            Set16(TerminalDB, OUT2 + 4, 0);
+            Set32(StateDB, T2 + 6, 2003);
+            Set16(StateDB, 6, 2);
+            Set16(StateDB, 8, 1);
+            try
+            {
+                // The record has no userID, so its lookup fails until it gets one.
+                Thread.Sleep(1000);
+                Assert.Equal(0, Get16(TerminalDB, OUT2 + 4));
+                Execute(LocalDB, "update parkingrecords set userID = @p0", 1);
+                WaitFor(() => Get16(TerminalDB, OUT2 + 4) == 5);
+
+                Set32(StateDB, T2 + 6, 0);
+                WaitFor(() => Get16(TerminalDB, OUT2 + 4) == 32767);
+            }
+            finally
+            {
+                Set16(StateDB, 8, 0);
+                Set16(StateDB, 6, 0);
+                Set32(StateDB, T2 + 6, 0);
+            }
+        }
+
+        [Fact]
         public void GetParkingRecords_CoversTheLastThreeDays()
         {
             ResetDatabases();
@@ -214,6 +271,11 @@ namespace parkMonitor.Tests
             // Charged from 0:00 to 12:00 each day: all of yesterday's window and today's so far.
             PaymentScheme byWindow = new PaymentScheme { schemeType = 3, startChargeTime = "00:00:00", endChargeTime = "12:00:00", chargeStandard = 3 };
             Assert.Equal((12 + (int)Math.Min(DateTime.Now.TimeOfDay.TotalHours, 12)) * 3, FeeCalc(byWindow, DateTime.Today.AddDays(-1)));
+            // Parked after yesterday's window: only today's window so far.
+            Assert.Equal((int)Math.Min(DateTime.Now.TimeOfDay.TotalHours, 12) * 3, FeeCalc(byWindow, DateTime.Today.AddDays(-1).AddHours(13)));
+            // Parked and fetched today before the window opens: nothing.
+            PaymentScheme lateWindow = new PaymentScheme { schemeType = 3, startChargeTime = "23:59:00", endChargeTime = "23:59:59", chargeStandard = 3 };
+            Assert.Equal(0, FeeCalc(lateWindow, DateTime.Today));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using PLCS7;
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 using static parkMonitor.Tests.SystemFixture;
 
@@ -45,9 +46,14 @@ namespace parkMonitor.Tests
                 Directory.Move("plc/away", PlcFolder);
                 Monitor.Monitor.initializeState = 5;
             }
+            // A single try that reconnects counts.
+            Assert.True(initializer.PLCInit(1));
+
             // PLCUpdate reconnects by itself once the PLC answers again.
+            Directory.Move(PlcFolder, "plc/away");
+            Thread.Sleep(500);
+            Directory.Move("plc/away", PlcFolder);
             WaitFor(() => Monitor.Monitor.PLC.isConnected);
-            Assert.True(initializer.PLCInit(3));
         }
 
         [Fact]

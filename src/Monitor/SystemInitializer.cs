@@ -155,9 +155,8 @@ namespace Monitor
 
         /// <summary>
         /// The first pass only constructs the linker, and later passes check the connection or
-        /// reconnect. With retryCount 1 the method therefore returns false even if construction
-        /// connected. With 3, the linker can be built once and then checked or reconnected on the
-        /// two passes that follow.
+        /// reconnect. The connection is checked once more after the last pass, so a linker that
+        /// connected on construction or on the last reconnect counts as connected.
         /// </summary>
         internal bool PLCInit(int retryCount)
         {
@@ -187,7 +186,7 @@ namespace Monitor
                 }
             }
 
-            return false;
+            return Monitor.PLC != null && Monitor.PLC.isConnected;
         }
 
         /// <summary>

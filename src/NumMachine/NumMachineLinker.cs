@@ -167,13 +167,17 @@ namespace NumMachine
                     nmn.status = EnumNumberMachineStatus.Offline;
                     // Only the first failure in a run is logged. On the 30th consecutive failure,
                     // after about 290 seconds of 10-second waits, the node is removed from the
-                    // message data.
+                    // message data and its polling ends; a later discovery report starts both anew.
                     if (bug_fixer == 1)
                     {
                         Console.WriteLine("正在与ip为 " + nmn.ip + " 的号牌机 进行连接。");
                     }else if(bug_fixer == 30)
                     {
-                        nmMsg.data.Remove(nmn);
+                        lock (nmMsg.data)
+                        {
+                            nmMsg.data.Remove(nmn);
+                        }
+                        return;
                     }
 
                     Thread.Sleep(10000);
@@ -277,13 +281,27 @@ namespace NumMachine
             int lprHandle = 0;
 
             // The node and its status-polling task are created before the open is attempted, so a
-            // device whose open fails still shows up, as Offline.
-            NumberMachineNode node = new NumberMachineNode(strIP, 0, "", "", 1);            
-            nmMsg.data.Add(node);
+            // device whose open fails still shows up, as Offline. A device reported again after a
+            // failed open keeps its node and its task.
+            NumberMachineNode node;
+            bool isNewNode;
+            lock (nmMsg.data)
+            {
+                node = nmMsg.data.Find(n => n.ip == strIP);
+                isNewNode = node == null;
+                if (isNewNode)
+                {
+                    node = new NumberMachineNode(strIP, 0, "", "", 1);
+                    nmMsg.data.Add(node);
+                }
+            }
 
             lprHandle = VzLPRClient_Open(strIP, 80, "admin", "admin");//打开指定连接设备，返回0为打开失败，返回非零为打开成功
 
-            Task.Factory.StartNew(() => UpdateStatus(node));
+            if (isNewNode)
+            {
+                Task.Factory.StartNew(() => UpdateStatus(node));
+            }
 
             // A failed open leaves the IP out of ipHandleMap, so a later discovery callback for it
             // tries the open again.
@@ -487,7 +505,9 @@ namespace NumMachine
             GetStatus(strIP);//check if it is disconnected
             bool isGetIp = false;
             int id = 0;
-            // Every node with this IP in nmMsg.data is updated, and each one feeds FilterLic.
+            // Every node with this IP in nmMsg.data is updated, and each one feeds FilterLic. The
+            // list is locked, as the status tasks and discovery change it from other threads.
+            lock (nmMsg.data)
             foreach (NumberMachineNode node in nmMsg.data)
             {
                 if (node.ip == strIP)//存在该报数据的设备在服务器
@@ -510,6 +530,7 @@ namespace NumMachine
             }
             // A device with no node yet gets one here. Its id comes from ipIdMap, or it falls back
             // to 0 if the IP is not mapped.
+            lock (nmMsg.data)
             if (!isGetIp)
             {
                 lock (ipIdMap)
@@ -610,12 +631,12 @@ namespace NumMachine
                     {
                         Dictionary<NumberMachineNode, int>.Enumerator enumerator = filter.GetEnumerator();
 
-                        int nMax = 0;
+                        int nMax = filter.Values.Max();
                         NumberMachineNode numberMachineNode = null;
 
-                        // Each entry whose vote count is at least the running maximum is queued as
-                        // it is met. Entries already in LicBuffer, and entries with the same plate
-                        // as the one the client is currently handling, are skipped.
+                        // Only the entries with the most votes are queued. Entries already in
+                        // LicBuffer, and entries with the same plate as the one the client is
+                        // currently handling, are skipped.
                         while (enumerator.MoveNext())//找出有效车牌信息
                         {
                             //记录回调得到最多的车牌信息
@@ -645,12 +666,13 @@ namespace NumMachine
                                             // playback.
                                             if (numberMachineNode.id == 1)//id为1为 有感大门，播放欢迎语
                                             {
+                                                string licenseNum = numberMachineNode.LicenseNum;
                                                 Task.Factory.StartNew(() =>
                                                 {
                                                     if (Monitor.Monitor.allInOneMachine != null)
                                                     {
-                                                        Monitor.Monitor.allInOneMachine.Play(1, BroadcastModule.BroadcastBoard.PlayMode.SpeakedMedia, numberMachineNode.LicenseNum, 6, 0, 0, 0);
-                                                        Monitor.Monitor.allInOneMachine.Play(1, BroadcastModule.BroadcastBoard.PlayMode.AddText, numberMachineNode.LicenseNum + "，入场", 0, 0, 0, 0);
+                                                        Monitor.Monitor.allInOneMachine.Play(1, BroadcastModule.BroadcastBoard.PlayMode.SpeakedMedia, licenseNum, 6, 0, 0, 0);
+                                                        Monitor.Monitor.allInOneMachine.Play(1, BroadcastModule.BroadcastBoard.PlayMode.AddText, licenseNum + "，入场", 0, 0, 0, 0);
 
                                                         Thread.Sleep(5000);
                                                         Monitor.Monitor.allInOneMachine.Play(1, BroadcastModule.BroadcastBoard.PlayMode.DeletePlay, "", 0, 0, 0, 0);
@@ -907,6 +929,15 @@ namespace NumMachine
                     {
                         StopPlay(it.Current.Key);
                         VzLPRClient_Close(it.Current.Key);
+                    }
+                }
+                // Devices opened without a picture box are closed too.
+                lock (ipHandleMap)
+                foreach (int handle in ipHandleMap.Values)
+                {
+                    if (!devPicMap.ContainsKey(handle))
+                    {
+                        VzLPRClient_Close(handle);
                     }
                 }
                 // isClosing ends the status, timer and filter loops on their next pass.

@@ -136,29 +136,24 @@ namespace Terminal
         public PaymentScheme(int pID, int type, int freeTime, int firstChargeTime, int firstCharge, int chargeInterval, int intervalCharge, int upperBound, int eachCharge, int overnightCharge,
                 string startChargeTime, string endChargeTime, int chargeStandard, int monthCardCharge, int seasonCardCharge, int halfYearCardCharge, int yearCardCharge, int bookCharge)
         {
-            // This constructor never fills its own fields; every argument goes to a fresh object
-            // stored in the shared static ins, replacing any earlier one, while the object being
-            // built keeps its field defaults.
-            ins = new PaymentScheme();
-
-            ins.paymentSchemeID = pID;
-            ins.schemeType = type;
-            ins.freeTime = freeTime;
-            ins.firstChargeTime = firstChargeTime;
-            ins.firstCharge = firstCharge;
-            ins.chargeInterval = chargeInterval;
-            ins.intervalCharge = intervalCharge;
-            ins.upperBound = upperBound;
-            ins.eachCharge = eachCharge;
-            ins.overnightCharge = overnightCharge;
-            ins.startChargeTime = startChargeTime;
-            ins.endChargeTime = endChargeTime;
-            ins.chargeStandard = chargeStandard;
-            ins.monthCardCharge = monthCardCharge;
-            ins.seasonCardCharge = seasonCardCharge;
-            ins.halfYearCardCharge = halfYearCardCharge;
-            ins.yearCardCharge = yearCardCharge;
-            ins.bookCharge = bookCharge;
+            this.paymentSchemeID = pID;
+            this.schemeType = type;
+            this.freeTime = freeTime;
+            this.firstChargeTime = firstChargeTime;
+            this.firstCharge = firstCharge;
+            this.chargeInterval = chargeInterval;
+            this.intervalCharge = intervalCharge;
+            this.upperBound = upperBound;
+            this.eachCharge = eachCharge;
+            this.overnightCharge = overnightCharge;
+            this.startChargeTime = startChargeTime;
+            this.endChargeTime = endChargeTime;
+            this.chargeStandard = chargeStandard;
+            this.monthCardCharge = monthCardCharge;
+            this.seasonCardCharge = seasonCardCharge;
+            this.halfYearCardCharge = halfYearCardCharge;
+            this.yearCardCharge = yearCardCharge;
+            this.bookCharge = bookCharge;
         }
 
         /// <summary>
@@ -171,9 +166,10 @@ namespace Terminal
             String sql = "select * from paymentScheme where paymentSchemeID = " + index + ";";
             Object[] values = null;
             PaymentScheme curScheme = null;
+            MySql.Data.MySqlClient.MySqlDataReader reader = null;
             try
             {
-                MySql.Data.MySqlClient.MySqlDataReader reader = Monitor.Monitor.localDBOper.Query(sql);
+                reader = Monitor.Monitor.localDBOper.Query(sql);
                 if (reader != null)
                 {
                     // Only the first matching row is read; if none matches, null is returned.
@@ -212,8 +208,7 @@ namespace Terminal
                         curScheme.bookCharge = (int)values[17];
                     }
                 }
-                // The reader is closed only when no cast has thrown; an exception skips this block
-                // and leaves it open.
+                // An exception skips this block; the catch closes the reader then.
                 if(reader != null)
                 {
                     reader.Close();
@@ -223,6 +218,8 @@ namespace Terminal
             catch(Exception ex)
             {
                 Console.WriteLine("读取本地计费策略，" + ex.Message);
+                reader?.Dispose();
+                curScheme = null;
             }          
 
 

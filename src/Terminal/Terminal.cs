@@ -242,6 +242,7 @@ namespace Terminal
                     }
                 }
                 //不存在于数据库中
+                reader?.Close();
                 string sql = "";
                 if (park)
                 {
@@ -405,6 +406,7 @@ namespace Terminal
                                     }
                                     else
                                     {
+                                        reader?.Close();
                                         ts.licVerification = 1;
                                         Monitor.Monitor.PLC.WriteToPLC(ts, PLCDataType.terminal);
                                         res = 1;
@@ -540,6 +542,8 @@ namespace Terminal
                                 Log.WriteLog(LogType.process, LogFile.ERROR, "查询停车记录id失败");
                                 Console.WriteLine(ex.Message);
                             }
+                            readerl?.Close();
+                            readerr?.Close();
 
                             // Each database gets its own record id, because the local and cloud
                             // ids can differ. An id of 0 means the lookup failed, and that
@@ -602,9 +606,10 @@ namespace Terminal
             numberPlate = "";
             realParkTime = "";
             string sql = "select parkingRecordsID,userID,numberPlate,realParkTime from parkingrecords where receiptNum = " + receipt + ";";
+            MySqlDataReader reader = null;
             try
             {
-                MySqlDataReader reader = Monitor.Monitor.localDBOper.Query(sql);
+                reader = Monitor.Monitor.localDBOper.Query(sql);
                 if (reader != null)
                 {
                     if (reader.Read())
@@ -626,6 +631,7 @@ namespace Terminal
             {
                 Log.WriteLog(LogType.process, LogFile.ERROR, "根据凭证号查询停车记录失败");
                 Console.WriteLine(ex.Message);
+                reader?.Close();
                 return false;
             }
 
@@ -680,12 +686,13 @@ namespace Terminal
                             // Whole days from midnight of the park day to midnight today. Parking
                             // yesterday at 10:00 and fetching at 14:00 gives (28 - 14 + 10) / 24 = 1.
                             int exactDays = (int)Math.Round((span.TotalHours - nowSpan.TotalHours + timeSpan.TotalHours) / 24);
-                            // Zero or a negative count of the hours parked after the charge start
-                            // on the first day. Parking two hours after the start gives -2.
-                            int movementTime = (int)(-Math.Max(0d, timeSpan.TotalHours - ChargeStartTime.TotalHours));
+                            // Zero or a negative count of the hours of the first day's charging
+                            // window that passed before parking. Parking two hours after the start
+                            // gives -2, and parking after the end takes off the whole window.
+                            int movementTime = (int)(-Math.Min(Math.Max(0d, timeSpan.TotalHours - ChargeStartTime.TotalHours), chargingHours));
                             // The hours charged today, counted from the start time and capped at
-                            // the charging window. This is negative before the start time.
-                            int moveBackTime = (int)Math.Min(nowSpan.TotalHours - ChargeStartTime.TotalHours, chargingHours);
+                            // the charging window. This is 0 before the start time.
+                            int moveBackTime = (int)Math.Max(0d, Math.Min(nowSpan.TotalHours - ChargeStartTime.TotalHours, chargingHours));
                             fee = (exactDays * (int)chargingHours + movementTime + moveBackTime) * scheme.chargeStandard;
                     
                         break;
@@ -767,9 +774,10 @@ namespace Terminal
                         TimeSpan orderTimeLength = new TimeSpan(0);
 
                         string sqlbill = "select orderRecordsID,monthCardType,monthCardTime from vehicle where numberPlate = '" + EscapeSql(lic) + "';";
+                        MySqlDataReader readerl = null;
                         try
                         {
-                            MySqlDataReader readerl = Monitor.Monitor.localDBOper.Query(sqlbill);
+                            readerl = Monitor.Monitor.localDBOper.Query(sqlbill);
                             if (readerl != null)
                             {
                                 if (readerl.Read())
@@ -810,10 +818,12 @@ namespace Terminal
                         catch (Exception ex)
                         {
                             Console.WriteLine(ex.Message);
+                            readerl?.Close();
                         }
+                        MySqlDataReader reader = null;
                         try
                         {
-                            MySqlDataReader reader = Monitor.Monitor.remoteDBOper.Query(sqlbill);
+                            reader = Monitor.Monitor.remoteDBOper.Query(sqlbill);
                             if (reader != null)
                             {
                                 if (reader.Read())
@@ -840,6 +850,7 @@ namespace Terminal
                         catch (Exception ex)
                         {
                             Console.WriteLine(ex.Message);
+                            reader?.Close();
                         }
 
                         DateTime parkTime = DateTime.Parse(realParkTime);
@@ -928,11 +939,9 @@ namespace Terminal
                         }
                     }
 
-                    // Frees the terminal for the next fetch. Every path inside the task reaches
-                    // here except an early return when FindLocalParkingRecord fails, which leaves
-                    // the terminal marked in use.
-                    termUsedMap[termIndex] = false;
-                });
+                    // The continuation frees the terminal for the next fetch on every path out of
+                    // the task, an early return or an exception included.
+                }).ContinueWith(task => termUsedMap[termIndex] = false);
             }
         }
 

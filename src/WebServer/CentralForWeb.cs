@@ -74,7 +74,7 @@ namespace WebServer
                 {
                     try
                     {
-                        while (linked)
+                        while (linked && !isClosing)
                         {
                             WebConnect(listener);
                         }
@@ -88,7 +88,7 @@ namespace WebServer
 
                         parkMonitor.tools.MyTimer timer = new parkMonitor.tools.MyTimer();
                         timer.StartTiming();
-                        while (!linked)
+                        while (!linked && !isClosing)
                         {
                             Thread.Sleep(10000);
                             try
@@ -153,6 +153,11 @@ namespace WebServer
         public void Stop()
         {
             isClosing = true;
+            // Stopping the listener ends the accept that Run is blocked in.
+            if (localAddr != null)
+            {
+                LazySingleton.GetInstance(localAddr, port).Stop();
+            }
         }
 
         public CentralForWeb()

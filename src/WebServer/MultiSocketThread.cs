@@ -38,13 +38,14 @@ namespace WebServer
             try
             {
                 byte[] recv = new byte[256];
-                ns.Read(recv, 0, recv.Length);
+                Array.Resize(ref recv, ns.Read(recv, 0, recv.Length));
                 message = parkMonitor.Tools.JsonByByteToObjectTools.JsonByteToObj<MessageUTF8>(recv);
                 ns.Flush();
             }
             catch(Exception e)
             {
                 Console.WriteLine(e.Message);
+                message = null;
             }
             return message;
         }
@@ -53,12 +54,18 @@ namespace WebServer
         {
             SendMessage(message);   
             MessageUTF8 received=(MessageUTF8)ReceiverMessage();
-            CentralForWeb.blockingQueue.Enqueue(received);
+            // A reply that could not be read or parsed is not queued.
+            if (received != null)
+            {
+                CentralForWeb.blockingQueue.Enqueue(received);
+            }
+            Close();
         }
 
         public void Close()
         {
             ns.Close();   
+            tcpClient.Close();
             return;
         }
     }

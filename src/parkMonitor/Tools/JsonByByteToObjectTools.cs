@@ -14,18 +14,20 @@ namespace parkMonitor.Tools
 
         /// <summary>
         /// The type parameter is named AbstractMessage and hides the entity type of that name in
-        /// this method. JsonConvert returns null for empty or "null" text.
+        /// this method. Only the bytes before the first 0 are parsed. JsonConvert returns null for
+        /// empty or "null" text.
         /// </summary>
         public static AbstractMessage JsonByteToObj<AbstractMessage>(byte[] bstr) where AbstractMessage : class
         {
-            for (int k = 0; k < bstr.Length; k++)
+            int k = 0;
+            for (; k < bstr.Length; k++)
             {
                 if (bstr[k] == 0)
                 {
                     break;
                 }
             }
-            return JsonConvert.DeserializeObject<AbstractMessage>(new UTF8Encoding().GetString(bstr));
+            return JsonConvert.DeserializeObject<AbstractMessage>(new UTF8Encoding().GetString(bstr, 0, k));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace parkMonitor.entity
 {
@@ -46,9 +47,9 @@ namespace parkMonitor.entity
 
             NumberMachineMessage other = obj as NumberMachineMessage;
 
-            // Only data takes part in equality; aNode is ignored, and GetHashCode must stay
-            // consistent with this.
-            return this.data.Equals(other.data);
+            // Only data takes part in equality, node by node in order; aNode is ignored, and
+            // GetHashCode must stay consistent with this.
+            return this.data.SequenceEqual(other.data);
         }
 
         public override int GetHashCode()
@@ -56,8 +57,9 @@ namespace parkMonitor.entity
 
             int result = 7;
 
-            // This is 217 plus the hash of data. It depends only on data, which matches Equals.
-            return 31 * result + this.data.GetHashCode();
+            // This folds in the hash of each node of data. It depends only on data, which matches
+            // Equals.
+            return this.data.Aggregate(result, (hash, node) => 31 * hash + node.GetHashCode());
         }
 
     }
