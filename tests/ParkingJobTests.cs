@@ -76,6 +76,7 @@ namespace parkMonitor.Tests
             try
             {
                 Assert.Null(PaymentScheme.GetCurrentPaymentScheme(1));
+                WaitUntilNoReaderIsOpen();
             }
             finally
             {
@@ -157,6 +158,7 @@ namespace parkMonitor.Tests
                 Set16(StateDB, 4, 0);
                 WaitFor(() => Get16(StateDB, T1 + 4) == -1);
                 Assert.Equal(32767, Get16(TerminalDB, OUT1 + 4));
+                WaitUntilNoReaderIsOpen();
             }
             finally
             {
@@ -196,6 +198,7 @@ namespace parkMonitor.Tests
                 }
                 Assert.Equal(0, Int(LocalDB, "select vehiclepParkState from vehicle where numberPlate = @p0", Plate));
                 Assert.Equal(32767, Get16(TerminalDB, OUT2 + 4));
+                WaitUntilNoReaderIsOpen();
             }
             finally
             {

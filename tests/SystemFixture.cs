@@ -185,6 +185,16 @@ namespace parkMonitor.Tests
             }
         }
 
+        /// <summary>
+        /// Once the pools are cleared, a connection to the test databases that stays open is held
+        /// by a reader the program never closed.
+        /// </summary>
+        public static void WaitUntilNoReaderIsOpen()
+        {
+            MySqlConnection.ClearAllPools();
+            WaitFor(() => Convert.ToInt32(Scalar(LocalDB, "select count(*) from information_schema.processlist where db like @p0 and id <> connection_id()", "parking_test_%")) == 0, 5000);
+        }
+
         public static void Execute(string connStr, string sql, params object[] values)
         {
             using (MySqlConnection conn = new MySqlConnection(connStr))

@@ -65,7 +65,6 @@ namespace WebServer
         public void Close()
         {
             ns.Close();   
-            tcpClient.Close();
             return;
         }
     }
