@@ -171,20 +171,29 @@ namespace parkMonitor.Tests
             }
         }
 
-        [Fact]
-        public void Fetch_SendsTheFeeAndClosesTheRecord()
+        /// <summary>
+        /// Both databases hold the car, parked 30 minutes ago under the receipt, and the PLC asks
+        /// terminal 2 to fetch it.
+        /// </summary>
+        private static void LaunchFetch(int receipt, object userID)
         {
             ResetDatabases();
             foreach (string db in new[] { LocalDB, RemoteDB })
             {
                 Execute(db, "insert into parkingrecords (userID, numberPlate, parkingSpaceID, garageID, parkingRecordsState, realParkTime, receiptNum) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
-                    1, Plate, 2, 1, 3, DateTime.Now.AddMinutes(-30).ToString("yyyy-MM-dd HH:mm:ss"), 2002);
+                    userID, Plate, 2, 1, 3, DateTime.Now.AddMinutes(-30).ToString("yyyy-MM-dd HH:mm:ss"), receipt);
                 Execute(db, "insert into vehicle (numberPlate, vehiclepParkState, parkingRecordsID, parkingSpaceID) values (@p0, @p1, @p2, @p3)", Plate, 1, 1, 2);
             }
             Set16(TerminalDB, OUT2 + 4, 0);
-            Set32(StateDB, T2 + 6, 2002);
+            Set32(StateDB, T2 + 6, receipt);
             Set16(StateDB, 6, 2);
             Set16(StateDB, 8, 1);
+        }
+
+        [Fact]
+        public void Fetch_SendsTheFeeAndClosesTheRecord()
+        {
+            LaunchFetch(2002, 1);
             try
             {
                 WaitFor(() => Get16(TerminalDB, OUT2 + 4) == 5);
@@ -211,17 +220,7 @@ namespace parkMonitor.Tests
         [Fact]
         public void Fetch_AfterARecordThatCannotBeRead_TheTerminalServesAgain()
         {
-            ResetDatabases();
-            foreach (string db in new[] { LocalDB, RemoteDB })
-            {
-                Execute(db, "insert into parkingrecords (numberPlate, parkingSpaceID, parkingRecordsState, realParkTime, receiptNum) values (@p0, @p1, @p2, @p3, @p4)",
-                    Plate, 2, 3, DateTime.Now.AddMinutes(-30).ToString("yyyy-MM-dd HH:mm:ss"), 2003);
-                Execute(db, "insert into vehicle (numberPlate, vehiclepParkState, parkingRecordsID, parkingSpaceID) values (@p0, @p1, @p2, @p3)", Plate, 1, 1, 2);
-            }
-            Set16(TerminalDB, OUT2 + 4, 0);
-            Set32(StateDB, T2 + 6, 2003);
-            Set16(StateDB, 6, 2);
-            Set16(StateDB, 8, 1);
+            LaunchFetch(2003, DBNull.Value);
             try
             {
                 // The record has no userID, so its lookup fails until it gets one.
@@ -231,7 +230,7 @@ namespace parkMonitor.Tests
                 WaitFor(() => Get16(TerminalDB, OUT2 + 4) == 5);
 
                 Set32(StateDB, T2 + 6, 0);
-                WaitFor(() => Get16(TerminalDB, OUT2 + 4) == 32767);
+                WaitFor(() => Int(RemoteDB, "select vehiclepParkState from vehicle where numberPlate = @p0", Plate) == 0);
             }
             finally
             {

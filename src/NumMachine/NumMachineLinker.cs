@@ -287,7 +287,7 @@ namespace NumMachine
             bool isNewNode;
             lock (nmMsg.data)
             {
-                node = nmMsg.data.Find(n => n.ip == strIP);
+                node = nmMsg.data.Find(existing => existing.ip == strIP);
                 isNewNode = node == null;
                 if (isNewNode)
                 {

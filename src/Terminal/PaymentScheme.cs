@@ -218,7 +218,7 @@ namespace Terminal
             catch(Exception ex)
             {
                 Console.WriteLine("读取本地计费策略，" + ex.Message);
-                reader?.Dispose();
+                reader?.Close();
                 curScheme = null;
             }          
 
