@@ -31,12 +31,6 @@ namespace VzClientSDKDemo
             public char[] license;
         }
 
-        public struct VZ_LPR_DEVICE_INFO
-        {
-            public string device_ip;
-            public string serial_no;
-        }
-
         public struct VZ_LPR_MSG_PLATE_INFO
         {
             public string plate;

@@ -150,7 +150,7 @@ namespace NumMachine
         /// <param name="nmn"></param>
         private void UpdateStatus(NumberMachineNode nmn)
         {
-            int bug_fixer = 0;
+            int failCount = 0;
             while (!isClosing)
             {
                 // GetStatus returns 1 for connected, 0 for disconnected, and -1 for an IP that has
@@ -158,20 +158,20 @@ namespace NumMachine
                 if (GetStatus(nmn.ip) == 1)
                 {
                     nmn.status = EnumNumberMachineStatus.Normal;
-                    bug_fixer = 0;
+                    failCount = 0;
                     Thread.Sleep(REFRESHINGTIME);
                 }
                 else
                 {
-                    bug_fixer++;
+                    failCount++;
                     nmn.status = EnumNumberMachineStatus.Offline;
                     // Only the first failure in a run is logged. On the 30th consecutive failure,
                     // after about 290 seconds of 10-second waits, the node is removed from the
                     // message data and its polling ends; a later discovery report starts both anew.
-                    if (bug_fixer == 1)
+                    if (failCount == 1)
                     {
                         Console.WriteLine("正在与ip为 " + nmn.ip + " 的号牌机 进行连接。");
-                    }else if(bug_fixer == 30)
+                    }else if(failCount == 30)
                     {
                         lock (nmMsg.data)
                         {
@@ -254,13 +254,8 @@ namespace NumMachine
         /// <param name="pUserData"></param>
         private void FIND_DEVICE_CALLBACK_EX(System.String pStrDevName, System.String pStrIPAddr, System.UInt16 usPort1, System.UInt16 usPort2, System.UInt32 SL, System.UInt32 SH, String netmask, String gateway, System.IntPtr pUserData)
         {
-            string spIp = pStrIPAddr.ToString() + ":" + usPort1.ToString();
+            string spIp = pStrIPAddr + ":" + usPort1.ToString();
             string serialNO = SL.ToString() + ":" + SH.ToString() + ":" + netmask + ":" + gateway;
-            VZ_LPR_DEVICE_INFO stDevInfo = new VZ_LPR_DEVICE_INFO
-            {
-                device_ip = spIp,
-                serial_no = serialNO
-            };
             //进行设备连接
             DeviceLink(spIp, serialNO);
         }
@@ -754,7 +749,6 @@ namespace NumMachine
                 if (!namePicMap.ContainsKey(picVideoOut.Name))
                 {
                     //添加到集合
-                    PictureBox temp = picVideoOut;
                     IntPtr picHandle = IntPtr.Zero;
                     try
                     {
@@ -778,7 +772,7 @@ namespace NumMachine
                             TextAlign = ContentAlignment.MiddleCenter,
                             Size = new Size(179, 27)
                         };
-                        tlp.Controls.Add(temp, 0, 1);
+                        tlp.Controls.Add(picVideoOut, 0, 1);
                         tlp.Controls.Add(lb_numMachine, 0, 0);
                         tlp.RowStyles.Add(new RowStyle(SizeType.Percent, 20F));
                         tlp.RowStyles.Add(new RowStyle(SizeType.Percent, 80F));
@@ -793,15 +787,15 @@ namespace NumMachine
                                 tlp.Width = (int)(flp.Width * 0.30);
                                 tlp.Height = (int)(flp.Height * 0.49);
 
-                                temp.Width = tlp.Width - 5;
-                                temp.Height = (int)(tlp.Height * 0.79);
+                                picVideoOut.Width = tlp.Width - 5;
+                                picVideoOut.Height = (int)(tlp.Height * 0.79);
 
                                 lb_numMachine.Width = tlp.Width - 5;
                                 lb_numMachine.Height = (int)(tlp.Height * 0.19);
                                 
                                 flp.Controls.Add(tlp);  
                                 
-                                picHandle = temp.Handle;
+                                picHandle = picVideoOut.Handle;
                             }));
                         }
                         else
@@ -809,7 +803,7 @@ namespace NumMachine
                             // Without Invoke, only the bare picture box is added, without its
                             // labelled frame.
                             flp.Controls.Add(picVideoOut);
-                            picHandle = temp.Handle;
+                            picHandle = picVideoOut.Handle;
                         }                                                             
                     }
                     catch(Exception e)
