@@ -13,11 +13,10 @@ namespace parkMonitor.Tools
         }
 
         /// <summary>
-        /// The type parameter is named AbstractMessage and hides the entity type of that name in
-        /// this method. Only the bytes before the first 0 are parsed. JsonConvert returns null for
-        /// empty or "null" text.
+        /// Only the bytes before the first 0 are parsed. JsonConvert returns null for empty or
+        /// "null" text.
         /// </summary>
-        public static AbstractMessage JsonByteToObj<AbstractMessage>(byte[] bstr) where AbstractMessage : class
+        public static T JsonByteToObj<T>(byte[] bstr) where T : class
         {
             int k = 0;
             for (; k < bstr.Length; k++)
@@ -27,7 +26,7 @@ namespace parkMonitor.Tools
                     break;
                 }
             }
-            return JsonConvert.DeserializeObject<AbstractMessage>(new UTF8Encoding().GetString(bstr, 0, k));
+            return JsonConvert.DeserializeObject<T>(new UTF8Encoding().GetString(bstr, 0, k));
         }
     }
 }
