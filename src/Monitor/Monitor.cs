@@ -63,7 +63,6 @@ namespace Monitor {
         /// <returns></returns>
         static private string getCPUName() {
             try {
-                string cpuName = string.Empty;
                 ManagementClass mc = new ManagementClass("Win32_Processor");
                 ManagementObjectCollection moc = mc.GetInstances();
                 // Only the first processor is reported. The catch swallows any WMI failure and an
@@ -81,7 +80,6 @@ namespace Monitor {
            // This value stays the result if WMI fails or returns no instance.
            String osVersion = "Windows 10";
            try {
-               String cpuName = string.Empty;
                ManagementClass mc = new ManagementClass("Win32_OperatingSystem");
                ManagementObjectCollection moc = mc.GetInstances();
                foreach (ManagementObject mo in moc) {
@@ -131,8 +129,7 @@ namespace Monitor {
             }
             // There are 2^30 = 1073741824 bytes per GB, so two 4294967296-byte modules give
             // "8.0GB".
-            int num2 = 0x40000000;
-            return ((((double)total) / ((double)num2)).ToString("0.0") + "GB");
+            return ((double)total / 0x40000000).ToString("0.0") + "GB";
         }
 
         public Monitor(IntPtr flpHandle) {
@@ -188,10 +185,10 @@ namespace Monitor {
             DateTime now = DateTime.Now;
             // The query covers today, yesterday and the day before by matching the "yyyy-MM-dd"
             // prefix of realParkTime as text.
-            DateTime yes = DateTime.Now - new TimeSpan(1, 0, 0, 0);
-            DateTime yesyes = DateTime.Now - new TimeSpan(2, 0, 0, 0);
+            DateTime yesterday = DateTime.Now - new TimeSpan(1, 0, 0, 0);
+            DateTime dayBeforeYesterday = DateTime.Now - new TimeSpan(2, 0, 0, 0);
             List<object[]> res = new List<object[]>();
-            string strSQL = "select parkingRecordsID,userID,numberPlate,parkingSpaceID,realParkTime,realGetTime,receiptNum,parkingPrice from parkingrecords where realParkTime like '" + yes.ToString("yyyy-MM-dd") + "%' or realParkTime like '" + now.ToString("yyyy-MM-dd") + "%' or realParkTime like '" + yesyes.ToString("yyyy-MM-dd") + "%';";
+            string strSQL = "select parkingRecordsID,userID,numberPlate,parkingSpaceID,realParkTime,realGetTime,receiptNum,parkingPrice from parkingrecords where realParkTime like '" + yesterday.ToString("yyyy-MM-dd") + "%' or realParkTime like '" + now.ToString("yyyy-MM-dd") + "%' or realParkTime like '" + dayBeforeYesterday.ToString("yyyy-MM-dd") + "%';";
 
             // The lock serialises use of the shared local connection. Locking a null object
             // throws, so localDBOper must already be set by Init.
