@@ -52,30 +52,30 @@ namespace Terminal
         {
             // BitConverter produces the bytes of each code in machine byte order, and each byte is
             // read as one ASCII character.
-            string lic1 = System.Text.Encoding.ASCII.GetString(BitConverter.GetBytes(ts.licenseCodeB));
+            string licB = System.Text.Encoding.ASCII.GetString(BitConverter.GetBytes(ts.licenseCodeB));
             // The first two characters are a code that is looked up in numberplatemapping. If no
             // row matches, the code stays in the plate as it is.
-            string licensePlate = lic1.Substring(0, 2);
-            string lic2 = lic1.Substring(2);
-            string lic3 = System.Text.Encoding.ASCII.GetString(BitConverter.GetBytes(ts.licenseCodeC));
+            string licensePlate = licB.Substring(0, 2);
+            string licBRest = licB.Substring(2);
+            string licC = System.Text.Encoding.ASCII.GetString(BitConverter.GetBytes(ts.licenseCodeC));
 
-            byte[] lic4 = BitConverter.GetBytes(ts.licenseCodeD);
-            List<byte> lic5 = new List<byte>();
-            for (int i = 0; i < lic4.Length; i++)
+            byte[] licDBytes = BitConverter.GetBytes(ts.licenseCodeD);
+            List<byte> licDChars = new List<byte>();
+            for (int i = 0; i < licDBytes.Length; i++)
             {
                 // Zero bytes in the last code are padding and are dropped. The earlier codes keep
                 // theirs.
-                if (lic4[i] != 0)
+                if (licDBytes[i] != 0)
                 {
-                    lic5.Add(lic4[i]);
+                    licDChars.Add(licDBytes[i]);
                 }
             }
-            string lic6 = System.Text.Encoding.ASCII.GetString(lic5.ToArray());
-            Log.WriteLog(LogType.process, LogFile.INFO, string.Concat("已从终端", ts.terminalID, "获得号牌：", lic1, lic3, lic6));
-            string chinese = "select NumberPlateHeader from numberplatemapping where mappedString = '" + EscapeSql(licensePlate) + "';";
+            string licD = System.Text.Encoding.ASCII.GetString(licDChars.ToArray());
+            Log.WriteLog(LogType.process, LogFile.INFO, string.Concat("已从终端", ts.terminalID, "获得号牌：", licB, licC, licD));
+            string sql = "select NumberPlateHeader from numberplatemapping where mappedString = '" + EscapeSql(licensePlate) + "';";
             lock (Monitor.Monitor.localDBOper)
             {
-                MySqlDataReader reader = Monitor.Monitor.localDBOper.Query(chinese);
+                MySqlDataReader reader = Monitor.Monitor.localDBOper.Query(sql);
                 try
                 {
                     if (reader != null)
@@ -96,7 +96,7 @@ namespace Terminal
                     reader.Dispose();
                 }
             }
-            return licensePlate + lic2 + lic3 + lic6;
+            return licensePlate + licBRest + licC + licD;
         }
         /// <summary>
         /// 仅在第一次程序启动时更新全部车位
@@ -134,8 +134,6 @@ namespace Terminal
 
             List<string> sql1s = new List<string>();
             List<string> sql2s = new List<string>();
-            string sql1tmp = "";
-            string sql2tmp = "";
             for (int i = 0; i < Monitor.Monitor.parkingSpaceInfo.Count; i++)
             {
                 // Spaces already in the table are updated, and the rest are inserted, keyed by
@@ -143,14 +141,12 @@ namespace Terminal
                 if (havedParkingSpace.Contains(Monitor.Monitor.parkingSpaceInfo[i].parkingSpace))
                 {
                     //更新
-                    sql1tmp = string.Concat(new object[]{"update parkingspace set parkingSpaceX = ", Monitor.Monitor.parkingSpaceInfo[i].coordX, ",parkingSpaceY = ", Monitor.Monitor.parkingSpaceInfo[i].coordY, ",parkingSpaceZ = ", Monitor.Monitor.parkingSpaceInfo[i].floorNo, ",parkingSpaceState = ", Monitor.Monitor.parkingSpaceInfo[i].spaceStatus, " where (parkingSpaceID = ", Monitor.Monitor.parkingSpaceInfo[i].parkingSpace, ");"});
-                    sql1s.Add(sql1tmp);
+                    sql1s.Add(string.Concat(new object[]{"update parkingspace set parkingSpaceX = ", Monitor.Monitor.parkingSpaceInfo[i].coordX, ",parkingSpaceY = ", Monitor.Monitor.parkingSpaceInfo[i].coordY, ",parkingSpaceZ = ", Monitor.Monitor.parkingSpaceInfo[i].floorNo, ",parkingSpaceState = ", Monitor.Monitor.parkingSpaceInfo[i].spaceStatus, " where (parkingSpaceID = ", Monitor.Monitor.parkingSpaceInfo[i].parkingSpace, ");"}));
                 }
                 else
                 {
                     //插入
-                    sql2tmp = string.Concat(new object[]{"insert into parkingspace (parkingSpaceID,parkingSpaceX,parkingSpaceY,parkingSpaceZ,parkingSpaceState) values (", Monitor.Monitor.parkingSpaceInfo[i].parkingSpace, ",", Monitor.Monitor.parkingSpaceInfo[i].coordX, ",", Monitor.Monitor.parkingSpaceInfo[i].coordY, ",", Monitor.Monitor.parkingSpaceInfo[i].floorNo, ",", Monitor.Monitor.parkingSpaceInfo[i].spaceStatus, ");"});
-                    sql2s.Add(sql2tmp);
+                    sql2s.Add(string.Concat(new object[]{"insert into parkingspace (parkingSpaceID,parkingSpaceX,parkingSpaceY,parkingSpaceZ,parkingSpaceState) values (", Monitor.Monitor.parkingSpaceInfo[i].parkingSpace, ",", Monitor.Monitor.parkingSpaceInfo[i].coordX, ",", Monitor.Monitor.parkingSpaceInfo[i].coordY, ",", Monitor.Monitor.parkingSpaceInfo[i].floorNo, ",", Monitor.Monitor.parkingSpaceInfo[i].spaceStatus, ");"}));
                 }
             }
             try
@@ -378,11 +374,11 @@ namespace Terminal
                                             reader.Dispose();
                                         }
                                         catch { }
-                                        string squltra = "select * from usercarrelation where userID = '" + usid + "'and numberPlate = '" + EscapeSql(lics) + "';";
-                                        MySqlDataReader readerultra = Monitor.Monitor.remoteDBOper.Query(squltra);
+                                        string sqlRelation = "select * from usercarrelation where userID = '" + usid + "'and numberPlate = '" + EscapeSql(lics) + "';";
+                                        MySqlDataReader readerRelation = Monitor.Monitor.remoteDBOper.Query(sqlRelation);
                                         // Verification fails when usid is 0 or the plate read from
                                         // the terminal is empty, even if a relation row exists.
-                                        if (readerultra != null && readerultra.Read() && readerultra.HasRows && usid != 0 && lics != "")
+                                        if (readerRelation != null && readerRelation.Read() && readerRelation.HasRows && usid != 0 && lics != "")
                                         {
 
                                             ts.licVerification = 1;
@@ -399,8 +395,8 @@ namespace Terminal
                                         }
                                         try
                                         {
-                                            readerultra.Close();
-                                            readerultra.Dispose();
+                                            readerRelation.Close();
+                                            readerRelation.Dispose();
                                         }
                                         catch { }
                                     }
@@ -447,7 +443,7 @@ namespace Terminal
         {
             short runningFlg = Monitor.Monitor.mainBlockInfo.parkingRunning;
             int resFlg = Monitor.Monitor.mainBlockInfo.processCompleted;
-            int termIndex = Monitor.Monitor.mainBlockInfo.terminalID;
+            int termID = Monitor.Monitor.mainBlockInfo.terminalID;
             if (runningFlg == 1)
             {
                 if (resFlg == 1)
@@ -456,7 +452,7 @@ namespace Terminal
                     {
                         string lic;
                         // Only terminals with a plate recorded by ParkNumSubProcess are handled.
-                        if (terminalInfo[i].terminalID == termIndex && idLicMap.TryGetValue(termIndex, out lic) && lic!="")
+                        if (terminalInfo[i].terminalID == termID && idLicMap.TryGetValue(termID, out lic) && lic!="")
                         {
                             TerminalStru ts = terminalInfo[i];
                             int spaceid = 0;
@@ -645,8 +641,6 @@ namespace Terminal
             TimeSpan span;
             try
             {
-                int book = scheme.bookCharge;
-                double hours = orderTimeLength.TotalHours;
                 span = DateTime.Now - parkTime;
                 // Hours are truncated, so 2 h 59 min counts as 2.
                 int parkHours = (int)span.TotalHours;
@@ -717,13 +711,13 @@ namespace Terminal
             // is 1.
             int fetchState = Monitor.Monitor.mainBlockInfo.fetchingRunning;
             int receiptNum = 0;
-            int termIndex = -1;
+            int termID = -1;
             for (int i = 0; i < terminalInfo.Count; i++)
             {
                 if (terminalInfo[i].terminalID == Monitor.Monitor.mainBlockInfo.terminalID)
                 {
                     TerminalStru term = terminalInfo[i];
-                    termIndex = term.terminalID;
+                    termID = term.terminalID;
                     receiptNum = term.receiptNum;
                     break;
                 }
@@ -732,10 +726,10 @@ namespace Terminal
             // Only one fetch task runs per terminal. The entry must already be in termUsedMap and
             // be false, and it is set to true before the task starts. A terminal missing from
             // termUsedMap is never served, and neither is a receipt of 0.
-            if (termIndex != -1 && termUsedMap.Count >= termIndex && termUsedMap.TryGetValue(termIndex, out used) && !used && fetchState == 1 && receiptNum != 0)
+            if (termID != -1 && termUsedMap.Count >= termID && termUsedMap.TryGetValue(termID, out used) && !used && fetchState == 1 && receiptNum != 0)
             {
-                termUsedMap[termIndex] = true;
-                Console.WriteLine("终端编号" + termIndex);
+                termUsedMap[termID] = true;
+                Console.WriteLine("终端编号" + termID);
                 Task.Factory.StartNew(() =>
                 {
                     int recordID = 0;
@@ -754,9 +748,9 @@ namespace Terminal
                         {
                             if (reader.Read())
                             {
-                                object[] points = new object[1];
-                                reader.GetValues(points);
-                                remoteRecordID = (int)points[0];
+                                object[] values = new object[1];
+                                reader.GetValues(values);
+                                remoteRecordID = (int)values[0];
                             }
                             reader.Close();
                             reader.Dispose();
@@ -876,7 +870,7 @@ namespace Terminal
                                 if (Monitor.Monitor.PLC != null)
                                 {
                                     TerminalStru ts = new TerminalStru();
-                                    ts.terminalID = (short)termIndex;
+                                    ts.terminalID = (short)termID;
                                     ts.paymentStatus = -1;
                                     ts.licVerification = -1;
                                     // FeeCalc returns -1 when the calculation throws, and that
@@ -898,17 +892,17 @@ namespace Terminal
                         }
                         // Polls every second until the receipt is cleared or the program closes.
                         // On closing, the record stays open.
-                        while (!isClosing && termIndex != -1)
+                        while (!isClosing && termID != -1)
                         {
-                            // Indexes terminalInfo by termIndex - 1, so terminal IDs must start at
+                            // Indexes terminalInfo by termID - 1, so terminal IDs must start at
                             // 1 and match their list position. Terminal 3 has to sit at index 2,
                             // or another terminal's receipt is watched.
-                            if (terminalInfo[termIndex - 1].receiptNum == 0)
+                            if (terminalInfo[termID - 1].receiptNum == 0)
                             {
                                 Log.WriteLog(LogType.process, LogFile.INFO, "检测到凭证号已被清除");
                                 TerminalStru ts = new TerminalStru
                                 {
-                                    terminalID = (short)termIndex,
+                                    terminalID = (short)termID,
                                     paymentStatus = 0,
                                     licVerification = 0,
                                     parkingFee = 32767,
@@ -941,7 +935,7 @@ namespace Terminal
 
                     // The continuation frees the terminal for the next fetch on every path out of
                     // the task, an early return or an exception included.
-                }).ContinueWith(task => termUsedMap[termIndex] = false);
+                }).ContinueWith(task => termUsedMap[termID] = false);
             }
         }
 
