@@ -136,7 +136,7 @@ namespace WebServer
                 client.Close();
                 this.localAddr = IPAddress.Parse(ipStr);
                 this.port=port;
-                Console.WriteLine(ipStr.ToString());
+                Console.WriteLine(ipStr);
                 
 
             }
